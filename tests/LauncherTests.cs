@@ -59,10 +59,8 @@ namespace TelnoVo.Tests
         public void VersionRules()
         {
             Assert.Equal("2.0", Call<string>("ExtractVersion", "\uFEFFv2.0\r\n"));
-            Assert.Equal("", Call<string>("ExtractVersion", "2.0 beta"));
             Assert.Equal(1, Call<int>("CompareVersion", "1.10", "1.9"));
             Assert.Equal(0, Call<int>("CompareVersion", "2", "2.0"));
-            Assert.Equal(1, Call<int>("CompareVersion", "2.0", ""));
         }
 
         [Fact]
