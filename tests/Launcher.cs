@@ -68,7 +68,7 @@ namespace TelnoVo.Tests
 
         public void Dispose()
         {
-            try { if (!Form.IsDisposed) Form.Invoke(new Action(Form.Close)); } catch (ObjectDisposedException) { }
+            try { if (!Form.IsDisposed) Form.Invoke(new Action(Form.Close)); } catch (InvalidOperationException) { }
             _ui.Join(30000);
             Directory.Delete(Dir, true);
         }
