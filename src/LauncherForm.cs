@@ -308,7 +308,8 @@ namespace TelnoVo
                         }
                     }
                     Ui(delegate { _bar.Value = 100; });
-                    try { File.WriteAllText(Path.Combine(Program.AppDir, "upver.txt"), version, Encoding.Default); } catch { }
+                    if (failFiles == 0)
+                        try { File.WriteAllText(Path.Combine(Program.AppDir, "upver.txt"), version, Encoding.Default); } catch { }
                     Ui(delegate { SetStatus("正在打包，请稍候（eat.exe）…", "把 data 里的图档/对话档压进 pak"); });
                     string eatMsg = RunEat();
                     Ui(delegate
@@ -321,7 +322,7 @@ namespace TelnoVo
                         if (failFiles == 0)
                             SetStatus("更新完成", "已更新 " + okFiles + " 个文件；" + eatMsg);
                         else
-                            SetStatus("更新完成（有 " + failFiles + " 个文件失败）", "成功 " + okFiles + "，失败 " + failFiles);
+                            SetStatus("更新完成（有 " + failFiles + " 个文件失败）", "成功 " + okFiles + "，失败 " + failFiles + "；" + eatMsg);
                     });
                 }
                 catch (Exception ex)

@@ -98,6 +98,16 @@ namespace TelnoVo.Tests
                 Assert.Equal("A", l.Read("data/a.txt"));
                 Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(l.Dir), "evil.txt")));
             }
+            site = Site("updater/updater.txt", "2.0", "updater/index.html", "<html>no index</html>",
+                        "updater/filelist.txt", "data/gone.txt\r\n");
+            using (var server = new Server(site))
+            using (var l = new Launcher(server.Url, "1.0"))
+            {
+                l.WaitStatus("发现新版本 2.0");
+                l.OnUi(delegate { l.Field<Button>("_btnUpdate").PerformClick(); });
+                l.WaitStatus("更新完成（有 1 个文件失败）");
+                Assert.Equal("1.0", l.Read("upver.txt"));
+            }
             using (var server = new Server(Site()))
             using (var l = new Launcher(server.Url, "1.0"))
             {
