@@ -111,7 +111,7 @@ namespace TelnoVo
                 }
                 catch { }
             }
-            return new Font(System.Drawing.FontFamily.GenericSansSerif, size, style);
+            return new Font(FontFamily.GenericSansSerif, size, style);
         }
 
         private static void StyleButton(Button b, string text, int x, int y, int w, int h)
@@ -193,8 +193,7 @@ namespace TelnoVo
                 string rawContent = null;
                 try
                 {
-                    string vurl = _updaterBase + "updater.txt";
-                    rawContent = HttpGetString(vurl, 12000);
+                    rawContent = HttpGetString(_updaterBase + "updater.txt", 12000);
                     remote = ExtractVersion(rawContent);
                 }
                 catch (Exception e) { err = e.Message; }
@@ -363,8 +362,7 @@ namespace TelnoVo
                 return;
             }
 
-            MatchCollection mc = HrefRegex.Matches(html);
-            foreach (Match m in mc)
+            foreach (Match m in HrefRegex.Matches(html))
             {
                 string href = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
                 if (href.Length == 0)
